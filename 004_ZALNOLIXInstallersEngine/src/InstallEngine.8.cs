@@ -1,0 +1,351 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using IWshRuntimeLibrary;
+using File = System.IO.File;
+
+using ZALNOLIX.Installers.Engine.Models;
+
+using Newtonsoft.Json;
+
+namespace ZALNOLIX.Installers.Engine
+{
+    public partial class InstallEngine
+    {
+        /// <remarks>
+        /// Can be called by a background thread so it blocks the thread while the operation
+        /// is paused and then reports whether it was canceled.
+        /// </remarks>
+        private async Task<bool> ResumeActionAsync()
+        {
+            return await Task.Factory.StartNew(() =>
+            {
+                // The loop exits only when _paused turns false. _canceled is read after that, so a
+                // cancel made during a pause is reported only once the pause ends.
+                while (_paused)
+                {
+                }
+                return _canceled;
+            });
+        }
+
+        /// <summary>
+        /// Checks that enough space is available on the drives for the installation.
+        /// </summary>
+        /// <param name="plan"></param>
+        /// <param name="changeList"></param>
+        /// <returns></returns>
+        private async Task<bool> CheckDiskSpaceAsync(
+          InstallPlan plan,
+          IEnumerable<InstallChange> changeList)
+        {
+            this._session.Log("Start CheckDiskSpace");
+            SystemSpaceReq req = new SystemSpaceReq();
+            this._session.Log("Start checking disk space for ChangeList");
+            Func<ApplyAction, bool> predicate1 = (ApplyAction ca) => ca.Plans.Contains(plan) && ca.SpaceRequiredFunc != null;
+            // Only FileChange entries are sized here. Shortcut changes add nothing to the totals.
+            foreach (FileChange change in Enumerable.OfType<FileChange>(changeList))
+            {
+                long length1 = 0;
+                if (File.Exists(change.TargetPath))
+                {
+                    length1 = new FileInfo(change.TargetPath).Length;
+                }
+                long length2 = 0;
+                if (File.Exists(change.SourcePath))
+                {
+                    length2 = new FileInfo(change.SourcePath).Length;
+                }
+                if (change.ChangeType == InstallChangeType.Add || change.ChangeType == InstallChangeType.Modify)
+                {
+                    string directoryRoot = Directory.GetDirectoryRoot(change.TargetPath);
+                    // Add and Modify charge the target drive with the size change, new minus old.
+                    // A missing file counts as 0. For example, a 1000 KB source over a 300 KB
+                    // target adds 700 KB. A smaller replacement gives a negative amount, which
+                    // frees space.
+                    req.IncDrive(directoryRoot, (length2 - length1));
+                }
+                if (change.ChangeType == InstallChangeType.Modify || change.ChangeType == InstallChangeType.Remove)
+                {
+                    // Modify and Remove back up the current target, so its whole size is charged
+                    // to the backup drive.
+                    req.IncDrive(this.BackupDrive, length1);
+                }
+            }
+            this._session.Log("End checking disk space for ChangeList");
+            var nextEnumerable1 = this._beforeApplyActions
+                .Where(predicate1);
+            foreach (ApplyAction item in nextEnumerable1)
+            {
+                this._session.Log($"Start checking disk space for {item.Name}");
+                // Each action may add its own needs to req before the drive totals are checked.
+                // The first action that returns false ends the whole check.
+                if (!await item.SpaceRequiredFunc(this._session, req))
+                {
+                    return false;
+                }
+                this._session.Log($"End checking disk space for {item.Name}");
+            }
+            Func<ApplyAction, bool> predicate2 = (ApplyAction ca) => ca.Plans.Contains(plan) && ca.SpaceRequiredFunc != null;
+            var nextEnumerable2 = this._afterApplyActions
+                .Where(predicate2);
+            foreach (ApplyAction applyaction in nextEnumerable2)
+            {
+                this._session.Log($"Start checking disk space for {applyaction.Name}");
+                if (!await applyaction.SpaceRequiredFunc(this._session, req))
+                {
+                    return false;
+                }
+                this._session.Log($"End checking disk space for {applyaction.Name}");
+            }
+            // Dependencies count toward the total only for the Install plan.
+            if (plan == InstallPlan.Install)
+            {
+                var nextEnumerable3 = this._dependencies
+                    .Where(dep => dep.SpaceRequiredFunc != null);
+                foreach (IInstallEngineAction dependency in nextEnumerable3)
+                {
+                    this._session.Log($"Start checking disk space for {dependency.Name}");
+                    if (!await dependency.SpaceRequiredFunc(this._session, req))
+                    {
+                        return false;
+                    }
+                    this._session.Log($"End checking disk space for {dependency.Name}");
+                }
+            }
+            this._session.Log("Start checking cached installer disk space");
+            string cachePath = this.GetCachePath();
+            long cacheSize = EngineUtil.GetDirectorySize(cachePath);
+            long installerSize = EngineUtil.GetFileSize(this._bootstrapperPath);
+            string directoryRoot1 = Directory.GetDirectoryRoot(cachePath);
+            // The cache is charged the installer size less what the cache folder already holds.
+            // For example, a 50 MB installer with 20 MB already cached needs 30 MB more.
+            req.IncDrive(directoryRoot1, (installerSize - cacheSize));
+            this._session.Log("End checking cached installer disk space");
+            this._session.Log("Start calculating available disk space");
+            foreach (string drive in req.GetDrives())
+            {
+                DriveInfo driveInfo = new DriveInfo(drive);
+                long driveReq = req.GetDriveReq(drive);
+                // A drive fails when free space minus its requirement is zero or less, so exactly
+                // enough space also fails. A drive with a negative total always passes.
+                if (driveInfo.AvailableFreeSpace - driveReq <= 0)
+                {
+                    // This converts bytes to MB, so 5242880 bytes shows as "5.0 MB".
+                    double num = (double)driveReq / 1048576.0;
+                    string str = $"Insufficient disk space: Installation requires {num:0.0} MB of space on drive {drive}.";
+                    MessageBox.Show(str, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    this._session.Error(str);
+                    return false;
+                }
+            }
+            this._session.Log("End calculating available disk space");
+            this._session.Log("End CheckDiskSpace");
+            return true;
+        }
+
+        /// <summary>
+        /// Copies bootstrapper to cache
+        /// </summary>
+        /// <returns>the cache path</returns>
+        private async Task<string> CacheBootstrapperAsync(string cachePath)
+        {
+            Directory.CreateDirectory(cachePath);
+            FileInfo bootstrapper = new FileInfo(this._bootstrapperPath);
+            string destFileName = Path.Combine(cachePath, bootstrapper.Name);
+            // Any earlier copy in the cache is removed first, so the cache always ends up with the
+            // current bootstrapper.
+            if (File.Exists(destFileName))
+            {
+                File.Delete(destFileName);
+            }
+            await FileCopyAsync(this._bootstrapperPath, destFileName, true);
+            return cachePath;
+        }
+
+        /// <summary>
+        /// Deletes a directory and all its children.
+        /// </summary>
+        /// <remarks>
+        /// This method handles deletion in the following order:
+        /// 1. Files in the root, copied to the backup location first if one is given.
+        /// 2. Folders in the root.
+        /// 3. Finally root directory.
+        /// </remarks>
+        private async Task DeleteDirectoryAsync(
+          string dir,
+          bool writeToLog = true,
+          string uniqBackupDir = "")
+        {
+            // A non-empty backup folder turns on both the backup copies and the change-log entries
+            // for removed directories.
+            bool addToChangeLog = !string.IsNullOrEmpty(uniqBackupDir);
+            DirectoryInfo directoryInfo = new DirectoryInfo(dir);
+            // Files named THUMBS.DB in any case are left out, so they are neither backed up nor
+            // deleted here.
+            var collection1 = Enumerable.Where(directoryInfo.GetFiles("*.*"),
+                (FileInfo file) => file.Name.ToUpperInvariant() != "THUMBS.DB"
+            );
+            foreach (FileInfo filePair in collection1)
+            {
+                string sourcePath = filePair.FullName;
+                if (addToChangeLog)
+                {
+                    string destinationPath = Path.Combine(uniqBackupDir, filePair.Name);
+                    // The copy happens before the delete, so the backup exists before the original
+                    // is removed.
+                    await FileCopyAsync(sourcePath, destinationPath, writeToLog);
+                }
+                await DeleteFileAsync(sourcePath, writeToLog, uniqBackupDir);
+            }
+            var collection2 = directoryInfo.GetDirectories();
+            foreach (DirectoryInfo dirPair in collection2)
+            {
+                string newDispBack = addToChangeLog ? Path.Combine(uniqBackupDir, dirPair.Name) : "";
+                // The backup tree mirrors the source tree. The subfolder must exist before the
+                // recursive call copies files into it.
+                if (addToChangeLog) Directory.CreateDirectory(newDispBack);
+                await DeleteDirectoryAsync(dirPair.FullName, writeToLog, newDispBack);
+            }
+            await Task.Factory.StartNew(() =>
+            {
+                if (writeToLog)
+                {
+                    this._session.Log(string.Format("Deleting directory {0}", (object)dir));
+                }
+                // Directory.Delete here is not recursive, so the files and subfolders must be gone
+                // first. It throws if anything is left in the folder.
+                Directory.Delete(dir);
+                if (addToChangeLog)
+                {
+                    this._session.ChangeLog.Add(new ChangeLogEntry()
+                    {
+                        Type = ChangeLogEntryType.RemoveDirectory,
+                        Path = dir
+                    });
+                }
+            });
+        }
+
+        private async Task<bool> ApplyFileChangeAsync(FileChange change, List<string> removeDirList)
+        {
+            try
+            {
+                change.State = InstallChangeState.Changing;
+                string directoryName = Path.GetDirectoryName(change.TargetPath);
+                if (directoryName != null && !Directory.Exists(directoryName))
+                {
+                    // A missing parent folder is created first and marked for removal on
+                    // uninstall.
+                    this.CreateDirectory(directoryName, destroyOnUninstall: true);
+                }
+                switch (change.ChangeType)
+                {
+                    case InstallChangeType.Add:
+                    case InstallChangeType.Modify:
+                        await this.FileCopyAsync(change.SourcePath, change.TargetPath, true);
+                        this._session.ChangeLog.Add(new ChangeLogEntry()
+                        {
+                            Type = (change.ChangeType == InstallChangeType.Add) ? ChangeLogEntryType.AddFile : ChangeLogEntryType.ModifyFile,
+                            Path = change.TargetPath,
+                            BackupPath = (change.ChangeType == 0) ? "" : change.BackupPath
+                        });
+                        break;
+                    case InstallChangeType.Remove:
+                        await this.DeleteFileAsync(change.TargetPath, true, false);
+                        string directoryName2 = Path.GetDirectoryName(change.TargetPath);
+                        // Parent folders are stored in upper case, so each folder appears only
+                        // once whatever its case.
+                        if (directoryName2 != null && !removeDirList.Contains(directoryName2.ToUpperInvariant()))
+                        {
+                            removeDirList.Add(directoryName2.ToUpperInvariant());
+                        }
+                        this._session.ChangeLog.Add(new ChangeLogEntry()
+                        {
+                            Type = ChangeLogEntryType.RemoveFile,
+                            Path = change.TargetPath,
+                            BackupPath = change.BackupPath
+                        });
+                        break;
+                    default:
+                        // An unknown change type throws. The catch below logs it and returns
+                        // false, and State stays Changing.
+                        throw new ArgumentOutOfRangeException();
+                }
+                // State becomes Changed only after the copy or delete and its log entry succeed.
+                change.State = InstallChangeState.Changed;
+                return true;
+            }
+            catch (Exception ex)
+            {
+                // Failures are logged to the session and returned as false, never rethrown.
+                this._session.Error(ex);
+                return false;
+            }
+        }
+
+        private async Task<bool> ApplyShortcutChangeAsync(
+          ShortcutChange change,
+          List<string> removeDirList)
+        {
+            try
+            {
+                change.State = InstallChangeState.Changing;
+                string targetPath = change.TargetPath;
+                // The shortcut file is the target path with ".lnk" appended.
+                string filePath = targetPath + ".lnk";
+                string directoryPath = Path.GetDirectoryName(filePath);
+                if (directoryPath != null && !Directory.Exists(directoryPath))
+                {
+                    await this.CreateDirectoryAsync(directoryPath, true);
+                }
+                // Only Add and Remove are handled for shortcuts. Modify falls to default and
+                // throws.
+                switch (change.ChangeType)
+                {
+                    case InstallChangeType.Add:
+                        WshShell wshShell = new WshShell();
+                        // CreateShortcut only builds the object in memory. The .lnk file is
+                        // written only when its Save method runs.
+                        IWshShortcut shortcut = (IWshShortcut)wshShell.CreateShortcut(filePath);
+                        change.Save(shortcut);
+                        // A shortcut add is recorded as AddFile with no backup path.
+                        this._session.ChangeLog.Add(new ChangeLogEntry()
+                        {
+                            Type = ChangeLogEntryType.AddFile,
+                            Path = filePath
+                        });
+                        break;
+                    case InstallChangeType.Remove:
+                        await this.DeleteFileAsync(filePath, true);
+                        string directoryName = Path.GetDirectoryName(filePath);
+                        if (directoryName != null && !removeDirList.Contains(directoryName.ToUpperInvariant()))
+                        {
+                            removeDirList.Add(directoryName.ToUpperInvariant());
+                        }
+                        this._session.ChangeLog.Add(new ChangeLogEntry()
+                        {
+                            Type = ChangeLogEntryType.RemoveFile,
+                            Path = filePath,
+                            BackupPath = change.BackupPath
+                        });
+                        break;
+                    default:
+                        throw new ArgumentOutOfRangeException();
+                }
+                change.State = InstallChangeState.Changed;
+                return true;
+            }
+            catch (Exception ex)
+            {
+                this._session.Error(ex);
+                return false;
+            }
+        }
+
+    }
+}
