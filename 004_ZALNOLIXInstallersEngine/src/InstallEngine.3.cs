@@ -6,7 +6,6 @@ using System.ComponentModel;
 using System.IO;
 using System.Threading.Tasks;
 using IWshRuntimeLibrary;
-using Microsoft.Runtime.CompilerServices;
 
 namespace ZALNOLIX.Installers.Engine
 {
@@ -177,7 +176,7 @@ namespace ZALNOLIX.Installers.Engine
                         this._state = await this.DoExecutingAfterApplyActionsAsync(plan);
                         break;
                       case InstallState.ModifyingUninstallKey:
-                        this._state = await this.DoModifyingUninstallKeyAsync(plan);
+                        this._state = await this.DoModifyingUninstallKey(plan);
                         break;
                       case InstallState.RemovingBackups:
                         this._state = await this.DoRemovingBackupsAsync(plan);
@@ -216,7 +215,7 @@ namespace ZALNOLIX.Installers.Engine
             this._session.Log(string.Format("Start {0}", plan == InstallPlan.Install ? (object) "Installation" : (plan == InstallPlan.Update ? (object) "Update" : (object) "Uninstallation")));
             // Too little disk space ends the run at once. Session.Plan and _changeList are then
             // never set, and Go() goes straight to finalizing.
-            if (!await this.CheckDiskSpace(plan, changeList))
+            if (!await this.CheckDiskSpaceAsync(plan, changeList))
               return InstallState.Finished;
             string currentState = "Start DoInitializingAsync";
             this._session.Log(currentState);

@@ -16,9 +16,9 @@ namespace ZALNOLIX.Installers.Engine
 
         private async Task<InstallState> DoCreatingBackupsAsync(InstallPlan plan)
         {
-            // On success an Install plan moves on to Applying and any other plan ends here. Cancel
-            // and every failure return Reverting instead.
-            var state = plan == InstallPlan.Install ? InstallState.Applying : InstallState.Finished;
+            // On success an Install plan moves on to installing its dependencies and any other plan
+            // to Applying. Cancel and every failure return Reverting instead.
+            var state = plan == InstallPlan.Install ? InstallState.InstallingDependencies : InstallState.Applying;
 
             _session.Log("Start DoCreatingBackupsAsync");
 

@@ -101,7 +101,7 @@ namespace ZALNOLIX.Installers.Engine
 
                             // The directory is created on a worker task, and the task is awaited
                             // so the next entry waits for it.
-                            await Task.Factory.StartNew(() => DirectoryCreate(entry.Path));
+                            await Task.Factory.StartNew(() => Directory.CreateDirectory(entry.Path));
                             break;
 
                         case ChangeLogEntryType.CreateFile:

@@ -239,9 +239,9 @@ namespace ZALNOLIX.Installers.Engine
                 string directoryName = Path.GetDirectoryName(change.TargetPath);
                 if (directoryName != null && !Directory.Exists(directoryName))
                 {
-                    // A missing parent folder is created first and marked for removal on
+                    // A missing parent folder is created first and owned, so it is removed on
                     // uninstall.
-                    this.CreateDirectory(directoryName, destroyOnUninstall: true);
+                    this.CreateDirectory(directoryName, writeToLog: true);
                 }
                 switch (change.ChangeType)
                 {
@@ -250,7 +250,7 @@ namespace ZALNOLIX.Installers.Engine
                         await this.FileCopyAsync(change.SourcePath, change.TargetPath, true);
                         this._session.ChangeLog.Add(new ChangeLogEntry()
                         {
-                            Type = (change.ChangeType == InstallChangeType.Add) ? ChangeLogEntryType.AddFile : ChangeLogEntryType.ModifyFile,
+                            Type = (change.ChangeType == InstallChangeType.Add) ? ChangeLogEntryType.CreateFile : ChangeLogEntryType.ModifiyFile,
                             Path = change.TargetPath,
                             BackupPath = (change.ChangeType == 0) ? "" : change.BackupPath
                         });
@@ -287,65 +287,5 @@ namespace ZALNOLIX.Installers.Engine
                 return false;
             }
         }
-
-        private async Task<bool> ApplyShortcutChangeAsync(
-          ShortcutChange change,
-          List<string> removeDirList)
-        {
-            try
-            {
-                change.State = InstallChangeState.Changing;
-                string targetPath = change.TargetPath;
-                // The shortcut file is the target path with ".lnk" appended.
-                string filePath = targetPath + ".lnk";
-                string directoryPath = Path.GetDirectoryName(filePath);
-                if (directoryPath != null && !Directory.Exists(directoryPath))
-                {
-                    await this.CreateDirectoryAsync(directoryPath, true);
-                }
-                // Only Add and Remove are handled for shortcuts. Modify falls to default and
-                // throws.
-                switch (change.ChangeType)
-                {
-                    case InstallChangeType.Add:
-                        WshShell wshShell = new WshShell();
-                        // CreateShortcut only builds the object in memory. The .lnk file is
-                        // written only when its Save method runs.
-                        IWshShortcut shortcut = (IWshShortcut)wshShell.CreateShortcut(filePath);
-                        change.Save(shortcut);
-                        // A shortcut add is recorded as AddFile with no backup path.
-                        this._session.ChangeLog.Add(new ChangeLogEntry()
-                        {
-                            Type = ChangeLogEntryType.AddFile,
-                            Path = filePath
-                        });
-                        break;
-                    case InstallChangeType.Remove:
-                        await this.DeleteFileAsync(filePath, true);
-                        string directoryName = Path.GetDirectoryName(filePath);
-                        if (directoryName != null && !removeDirList.Contains(directoryName.ToUpperInvariant()))
-                        {
-                            removeDirList.Add(directoryName.ToUpperInvariant());
-                        }
-                        this._session.ChangeLog.Add(new ChangeLogEntry()
-                        {
-                            Type = ChangeLogEntryType.RemoveFile,
-                            Path = filePath,
-                            BackupPath = change.BackupPath
-                        });
-                        break;
-                    default:
-                        throw new ArgumentOutOfRangeException();
-                }
-                change.State = InstallChangeState.Changed;
-                return true;
-            }
-            catch (Exception ex)
-            {
-                this._session.Error(ex);
-                return false;
-            }
-        }
-
     }
 }

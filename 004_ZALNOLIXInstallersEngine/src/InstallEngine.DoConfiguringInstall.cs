@@ -165,7 +165,7 @@ namespace ZALNOLIX.Installers.Engine
             //track changes
             _session.ChangeLog.Add(new ChangeLogEntry
             {
-              Type = plan == InstallPlan.Install ? ChangeLogEntryType.RegistryValueSet : ChangeLogEntryType.RegistryValueChanged,
+              Type = plan == InstallPlan.Install ? ChangeLogEntryType.CreateRegValue : ChangeLogEntryType.ModifyRegValue,
               SubKey = uninstallKeyName,
               BaseKey = hklm,
               RegValueName = kvp.Key,
@@ -222,8 +222,8 @@ namespace ZALNOLIX.Installers.Engine
         });
         
         // The bootstrapper is copied even on Update, after the old cache was deleted above, so the
-        // cache always holds the current engine.
-        await CopyBootstrapperExe(cachePath);
+        // cache always holds the current engine. The cache folder is created first.
+        await CacheBootstrapperAsync(cachePath);
       }
 
       // This final report fills the section, setting completed equal to the total and counting the

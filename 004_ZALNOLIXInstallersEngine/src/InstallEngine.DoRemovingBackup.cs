@@ -13,7 +13,7 @@ namespace ZALNOLIX.Installers.Engine
 		/// Removes backup folders generated during an install at the end of any install that is not reverting. A failure to remove backups will not result
 		/// in the install reverting
 		/// </summary>
-		/// <returns>InstallState.Installed or InstallState.Uninstalled depending on the value of <paramref name="plan"/></returns>
+		/// <returns>InstallState.UninstallingDependencies for a <paramref name="plan"/> of Remove that was not reverted, otherwise InstallState.Finished</returns>
 		private async Task<InstallState> DoRemovingBackupsAsync(InstallPlan plan)
 		{
 			if (!_reverted)
@@ -101,7 +101,7 @@ namespace ZALNOLIX.Installers.Engine
 			//if we're here we've finished installing or updating and it's safe to remove back-ups
 			//we don't care whether it suceeded
 
-				return plan == InstallPlan.Remove ? InstallState.Uninstalled : InstallState.Installed;
+				return plan == InstallPlan.Remove && !_reverted ? InstallState.UninstallingDependencies : InstallState.Finished;
 		}
 	}
 }

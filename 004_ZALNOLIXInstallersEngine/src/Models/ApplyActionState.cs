@@ -1,0 +1,9 @@
+namespace ZALNOLIX.Installers.Engine.Models
+{
+    public enum ApplyActionState
+    {
+        UnApplied,
+        Success,
+        Failure
+    }
+}

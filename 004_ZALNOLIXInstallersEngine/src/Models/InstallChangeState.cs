@@ -1,0 +1,10 @@
+namespace ZALNOLIX.Installers.Engine.Models
+{
+    public enum InstallChangeState
+    {
+        Pending,
+        Changing,
+        Backedup,
+        Changed
+    }
+}

@@ -1,0 +1,9 @@
+namespace ZALNOLIX.Installers.Engine.Models
+{
+    public enum InstallChangeType
+    {
+        Add,
+        Modify,
+        Remove
+    }
+}

@@ -1,0 +1,8 @@
+namespace ZALNOLIX.Installers.Engine.Models
+{
+    public enum InstallFileType
+    {
+        Standard,
+        Shortcut
+    }
+}

@@ -1,0 +1,8 @@
+namespace ZALNOLIX.Installers.Engine.Models
+{
+    public enum RegistryBaseKey
+    {
+        LocalMachine,
+        CurrentUser
+    }
+}
