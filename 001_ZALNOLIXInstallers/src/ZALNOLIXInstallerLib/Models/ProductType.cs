@@ -1,0 +1,7 @@
+namespace ZALNOLIX.Installers.Common.Models
+{
+    public enum ProductType
+    {
+        Standard
+    }
+}
