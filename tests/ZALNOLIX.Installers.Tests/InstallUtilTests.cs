@@ -7,6 +7,7 @@ using ZALNOLIX.Installers.Engine.Models;
 
 namespace ZALNOLIX.Installers.Tests
 {
+    [Collection("Registry")]
     public class InstallUtilTests
     {
         const string PRODUCT_KEY = @"SOFTWARE\Dorbezo Software Ltd\Dorbezo SME\2003";

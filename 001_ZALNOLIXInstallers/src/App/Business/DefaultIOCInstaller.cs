@@ -4,7 +4,6 @@ using Castle.Windsor;
 using ZALNOLIX.Installers.Common.Business;
 using ZALNOLIX.Installers.Common.Models;
 using System.Windows;
-using ZALNOLIX.Installers.Engine.Business;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Views;
 

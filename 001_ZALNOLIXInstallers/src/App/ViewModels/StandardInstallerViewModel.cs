@@ -893,7 +893,7 @@ namespace ZALNOLIX.Installers.App.ViewModels
 
             var includePath = InstallUtil.GetInstallPath();
 
-            if (includePath.IsNullOrEmpty())
+            if (string.IsNullOrEmpty(includePath))
             {
                 ShowErrorAndShutdown("Unable to find the ZALNOLIX Manufacturing registry key");
                 return false;

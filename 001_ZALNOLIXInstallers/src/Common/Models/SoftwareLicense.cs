@@ -1,0 +1,8 @@
+namespace ZALNOLIX.Installers.Common.Models
+{
+    public enum SoftwareLicense
+    {
+        NotAccepted,
+        Accepted
+    }
+}
