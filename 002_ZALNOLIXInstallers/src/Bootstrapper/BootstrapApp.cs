@@ -99,26 +99,27 @@ namespace ZALNOLIX.Installers.Bootstrapper
             {
                 "Castle.Core.dll",
                 "Castle.Windsor.dll",
+                "CommonServiceLocator.dll",
                 INSTALLER_FILENAME,
+                INSTALLER_FILENAME + ".config",
                 "ZALNOLIX.Installers.Cleanup.exe",
+                "ZALNOLIX.Installers.Cleanup.exe.config",
                 "ZALNOLIX.Installers.Engine.dll",
                 "ZALNOLIX.Installers.Common.dll",
                 "ZALNOLIXInstallerLib.dll",
                 "FirebirdSql.Data.FirebirdClient.dll",
                 "GalaSoft.MvvmLight.dll",
                 "GalaSoft.MvvmLight.Extras.dll",
+                "GalaSoft.MvvmLight.Platform.dll",
                 "ICSharpCode.SharpZipLib.dll",
                 "Interop.IWshRuntimeLibrary.dll",
-                "Interop.Shell32.dll",
-                "Microsoft.Threading.Tasks.dll",
-                "Microsoft.Threading.Tasks.Extensions.Desktop.dll",
-                "Microsoft.Threading.Tasks.Extensions.dll",
                 "Newtonsoft.Json.dll",
-                "System.IO.dll",
-                "System.Runtime.dll",
-                "System.Threading.Tasks.dll",
-                "System.Windows.Interactivity.dll",
-                "TestStack.White.dll"
+                "System.Buffers.dll",
+                "System.Memory.dll",
+                "System.Numerics.Vectors.dll",
+                "System.Runtime.CompilerServices.Unsafe.dll",
+                "System.Threading.Tasks.Extensions.dll",
+                "System.Windows.Interactivity.dll"
             };
             return fileNames;
         }

@@ -436,26 +436,27 @@ namespace ZALNOLIX.Installers.App.ViewModels
 
             list.Add("Castle.Core.dll");
             list.Add("Castle.Windsor.dll");
+            list.Add("CommonServiceLocator.dll");
             list.Add("ZALNOLIX.Installers.App.exe");
+            list.Add("ZALNOLIX.Installers.App.exe.config");
             list.Add("ZALNOLIX.Installers.Cleanup.exe");
+            list.Add("ZALNOLIX.Installers.Cleanup.exe.config");
             list.Add("ZALNOLIX.Installers.Engine.dll");
             list.Add("ZALNOLIX.Installers.Common.dll");
             list.Add("ZALNOLIXInstallerLib.dll");
             list.Add("FirebirdSql.Data.FirebirdClient.dll");
             list.Add("GalaSoft.MvvmLight.dll");
             list.Add("GalaSoft.MvvmLight.Extras.dll");
+            list.Add("GalaSoft.MvvmLight.Platform.dll");
             list.Add("ICSharpCode.SharpZipLib.dll");
             list.Add("Interop.IWshRuntimeLibrary.dll");
-            list.Add("Interop.Shell32.dll");
-            list.Add("Microsoft.Threading.Tasks.dll");
-            list.Add("Microsoft.Threading.Tasks.Extensions.Desktop.dll");
-            list.Add("Microsoft.Threading.Tasks.Extensions.dll");
             list.Add("Newtonsoft.Json.dll");
-            list.Add("System.IO.dll");
-            list.Add("System.Runtime.dll");
-            list.Add("System.Threading.Tasks.dll");
+            list.Add("System.Buffers.dll");
+            list.Add("System.Memory.dll");
+            list.Add("System.Numerics.Vectors.dll");
+            list.Add("System.Runtime.CompilerServices.Unsafe.dll");
+            list.Add("System.Threading.Tasks.Extensions.dll");
             list.Add("System.Windows.Interactivity.dll");
-            list.Add("TestStack.White.dll");
 
             return list;
         }
