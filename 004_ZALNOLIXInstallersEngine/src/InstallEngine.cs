@@ -154,8 +154,8 @@ namespace ZALNOLIX.Installers.Engine
         }
 
         /// <summary>
-        /// Cancel only raises a flag. Running steps act on it at their next checkpoint, and the
-        /// state loops ask for confirmation first.
+        /// Cancel only raises a flag. Running stages act on it at their next checkpoint and turn to
+        /// reverting.
         /// </summary>
         public void Cancel()
         {
