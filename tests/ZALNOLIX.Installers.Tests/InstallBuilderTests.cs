@@ -13,9 +13,12 @@ namespace ZALNOLIX.Installers.Tests
     /// Builds configurations from a staged folder the way the wizard does, and the change lists
     /// the engine is handed for them.
     /// </summary>
+    [Collection("Registry")]
     public class InstallBuilderTests : IDisposable
     {
         const string REG_KEY = @"SOFTWARE\Test";
+        const string PRODUCT_CODE = "{InstallBuilderTests}";
+        const string UNINSTALL_KEY = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + PRODUCT_CODE;
         private readonly string _temp;
 
         public InstallBuilderTests()
@@ -78,8 +81,21 @@ namespace ZALNOLIX.Installers.Tests
         [Fact]
         public void UpdateComparesTheInstalledConfiguration()
         {
-            // The installed configuration comes back from its JSON in the uninstall key.
-            var installed = JsonConvert.DeserializeObject<InstallConfiguration>(JsonConvert.SerializeObject(BuildOld().Configuration));
+            // The installed configuration comes back from the JSON the engine keeps in the
+            // uninstall key.
+            InstallConfiguration installed;
+            try
+            {
+                using (var key = Registry.LocalMachine.CreateSubKey(UNINSTALL_KEY))
+                {
+                    key.SetValue("InstallConfig", JsonConvert.SerializeObject(BuildOld().Configuration));
+                }
+                installed = new InstallEngine(PRODUCT_CODE, "ZALNOLIXTests", null, _temp, "").GetCurrentInstallConfig();
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(UNINSTALL_KEY, false);
+            }
             var builder = new InstallBuilder(_temp);
             builder.AddFileToRoot("INSTALL_ROOT", Path.Combine(_temp, "App", "a.exe"));
             builder.AddFileToRoot("INSTALL_ROOT", Path.Combine(_temp, "App", "b.dll"), "", false);
