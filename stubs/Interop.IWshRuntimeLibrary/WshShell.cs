@@ -7,7 +7,6 @@ namespace IWshRuntimeLibrary
 {
     public interface IWshShortcut
     {
-        string FullName { get; }
         string TargetPath { get; set; }
         string Arguments { get; set; }
         string WorkingDirectory { get; set; }
@@ -29,12 +28,13 @@ namespace IWshRuntimeLibrary
 
     internal class WshShortcut : IWshShortcut
     {
+        private readonly string _fullName;
+
         public WshShortcut(string fullName)
         {
-            FullName = fullName;
+            _fullName = fullName;
         }
 
-        public string FullName { get; }
         public string TargetPath { get; set; }
         public string Arguments { get; set; }
         public string WorkingDirectory { get; set; }
@@ -43,7 +43,7 @@ namespace IWshRuntimeLibrary
 
         public void Save()
         {
-            File.WriteAllLines(FullName, new[]
+            File.WriteAllLines(_fullName, new[]
             {
                 "TargetPath=" + TargetPath,
                 "Arguments=" + Arguments,
