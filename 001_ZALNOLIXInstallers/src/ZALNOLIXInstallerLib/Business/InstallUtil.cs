@@ -249,7 +249,10 @@ namespace ZALNOLIX.Installers.Common.Business
                 DataSource = "localhost",
                 Database = file,
                 UserID = DB_USER,
-                Password = DB_PASSWORD
+                Password = DB_PASSWORD,
+                // A pooled connection keeps the file attached after Close, and the server holds an
+                // attached file exclusively on Windows, so the run could not back it up.
+                Pooling = false
             }.ToString());
             connection.Open();
             return connection;
