@@ -56,7 +56,7 @@ namespace ZALNOLIX.Installers.Tests
         public async Task DiskRequirementsChargeNewFilesAndTheBackupsOfReplacedOnes()
         {
             Write(Path.Combine(_config.TempPath, "ZALNOLIXNextGenDatabases", "Demo", "ejdb.fdb"), 100);
-            Write(Path.Combine(_config.ZALNOLIXPath, "CurrentSampleCo", "Data", "ejdb.fdb"), 40);
+            Write(Path.Combine(_config.DatabasePath, "Demo", "ejdb.fdb"), 40);
             Write(Path.Combine(_config.TempPath, "ZALNOLIXNextGenReports", "CurrentA4", "a.rpt"), 10);
             Write(Path.Combine(_config.TempPath, "ZALNOLIXNextGenReports", "CurrentA4", "b.rpt"), 20);
             Write(Path.Combine(_config.ZALNOLIXPath, "Reports", "a.rpt"), 5);

@@ -251,18 +251,21 @@ namespace ZALNOLIX.Installers.Common.Business
             return Task.FromResult(true);
         }
 
+        /// <summary>
+        /// The payload's sample database replaces the registered sample company.
+        /// </summary>
         public Task<bool> RestoreSampleCompanyDbAsync(InstallSession session)
         {
             return Task.Run(() =>
             {
-                CopyFile(session, PayloadPath("ZALNOLIXNextGenDatabases", "Demo", COMPANY_DB_FILE), InstalledSampleDb);
+                CopyFile(session, PayloadPath("ZALNOLIXNextGenDatabases", "Demo", COMPANY_DB_FILE), SampleDb);
                 return true;
             });
         }
 
         public Task<bool> CalcRestoreSampleCompanyDbDiskReq(InstallSession session, SystemSpaceReq req)
         {
-            ChargeCopy(req, PayloadPath("ZALNOLIXNextGenDatabases", "Demo", COMPANY_DB_FILE), InstalledSampleDb);
+            ChargeCopy(req, PayloadPath("ZALNOLIXNextGenDatabases", "Demo", COMPANY_DB_FILE), SampleDb);
             return Task.FromResult(true);
         }
 
@@ -385,7 +388,6 @@ namespace ZALNOLIX.Installers.Common.Business
         private string BdeDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFilesX86), "Borland Shared", "BDE");
         private string MainDb => Path.Combine(_config.DatabasePath, COMPANY_DB_FILE);
         private string SampleDb => Path.Combine(_config.DatabasePath, "Demo", COMPANY_DB_FILE);
-        private string InstalledSampleDb => Path.Combine(_config.ZALNOLIXPath, "CurrentSampleCo", "Data", COMPANY_DB_FILE);
         private string ReportsDir => Path.Combine(_config.ZALNOLIXPath, "Reports");
         private string DefaultFormsDir => PayloadPath("ZALNOLIXNextGenReports", _config.Paper == PaperType.Letter ? "CurrentLetter" : "CurrentA4");
         private string LegacyClientDir => Path.Combine(_config.ZALNOLIXPath, "Client");
