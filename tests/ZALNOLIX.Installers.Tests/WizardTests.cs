@@ -44,8 +44,7 @@ namespace ZALNOLIX.Installers.Tests
                 var database = Path.Combine("/opt/zalnolix", "Database");
                 Assert.Equal(database, vm.DatabasePath);
 
-                var config = (InstallConfiguration)typeof(StandardInstallerViewModel)
-                    .GetMethod("GetInstallConfig", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(vm, null);
+                var config = GetInstallConfig(vm);
                 var changes = new InstallChangeListBuilder(vm.TempPath, config.RootPaths).BuildInstall(config);
 
                 Assert.All(changes, change => Assert.Equal(InstallChangeType.Add, change.ChangeType));
@@ -67,6 +66,33 @@ namespace ZALNOLIX.Installers.Tests
         }
 
         [Fact]
+        public void Pre394_3UpdateKeepsTheCustomersDatabasesAndFormsAndReplacesTheProgram()
+        {
+            var vm = new StandardInstallerViewModel(new PageKeys(), new CommandLineData());
+            vm.InitPageInfoDict();
+            try
+            {
+                vm.ZALNOLIXPath = "/opt/zalnolix";
+                var config = GetInstallConfig(vm);
+
+                // That install stored no configuration, so ApplyPlan compares the new one with itself.
+                var changes = new InstallChangeListBuilder(vm.TempPath, config.RootPaths).BuildUpdate(config, config);
+
+                Assert.All(changes, change => Assert.Equal(InstallChangeType.Modify, change.ChangeType));
+                var files = changes.OfType<FileChange>().Select(change => change.TargetPath).ToList();
+                Assert.Contains(Path.Combine("/opt/zalnolix", "", "ejsme.exe"), files);
+                Assert.Contains(Path.Combine("/opt/zalnolix", @"CurrentSampleCo\Data", "ejdb.fdb"), files);
+                Assert.Contains(Path.Combine("/opt/zalnolix", @"Reports\CurrentLetter", "Invoice.rpt"), files);
+                Assert.DoesNotContain(Path.Combine("/opt/zalnolix", "Reports", "Invoice.rpt"), files);
+                Assert.DoesNotContain(files, file => file.StartsWith(Path.Combine("/opt/zalnolix", "Database")));
+            }
+            finally
+            {
+                Directory.Delete(vm.TempPath, true);
+            }
+        }
+
+        [Fact]
         public void ForwardEnablesAsSoonAsTheLicenceIsAccepted()
         {
             var vm = new StandardInstallerViewModel(new PageKeys(), new CommandLineData());
@@ -79,6 +105,12 @@ namespace ZALNOLIX.Installers.Tests
 
             Assert.Equal(1, raised);
             Assert.True(vm.ForwardCmd.CanExecute(null));
+        }
+
+        private static InstallConfiguration GetInstallConfig(StandardInstallerViewModel vm)
+        {
+            return (InstallConfiguration)typeof(StandardInstallerViewModel)
+                .GetMethod("GetInstallConfig", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(vm, null);
         }
 
         private class PageKeys : INavigationService

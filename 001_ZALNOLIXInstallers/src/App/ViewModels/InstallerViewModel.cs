@@ -304,8 +304,8 @@ namespace ZALNOLIX.Installers.App.ViewModels
 
         /// <summary>
         /// Runs the plan: the product's checks, then the engine over the change list between the
-        /// installed configuration and the new one. An update that does not compare installs the
-        /// new configuration over the old files.
+        /// installed configuration and the new one. An update that does not compare, from a build
+        /// that stored no configuration, compares the new configuration with itself.
         /// </summary>
         protected async Task ApplyPlan(string productCode, string productName, bool compareToPreviousConfig)
         {
@@ -339,6 +339,13 @@ namespace ZALNOLIX.Installers.App.ViewModels
                         config.OwnedDirectories.AddRange(installedConfig.OwnedDirectories.Except(config.OwnedDirectories));
                         config.OwnedRegistryKeys.AddRange(installedConfig.OwnedRegistryKeys.Where(key => !config.OwnedRegistryKeys.Any(owned => owned.BaseKey == key.BaseKey && owned.Key == key.Key)));
                         changeList = builder.BuildUpdate(installedConfig, config);
+                    }
+                    else if (Plan == InstallPlan.Update)
+                    {
+                        // The installed build stored no configuration: compared with itself, the
+                        // new one keeps the files not to overwrite and replaces the others after
+                        // their backup.
+                        changeList = builder.BuildUpdate(config, config);
                     }
                     else
                     {
