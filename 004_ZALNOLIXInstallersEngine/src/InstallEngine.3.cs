@@ -132,17 +132,18 @@ namespace ZALNOLIX.Installers.Engine
             this._state = InstallState.Initializing;
             this._started = true;
             this._config = installConfigForReg;
-            // Any other plan value leaves _sectionCount as it was from an earlier run.
+            // One section for each stage that reports its end. Any other plan value leaves
+            // _sectionCount as it was from an earlier run.
             switch (plan)
             {
               case InstallPlan.Install:
-                this._sectionCount = 8;
+                this._sectionCount = 7;
                 break;
               case InstallPlan.Update:
                 this._sectionCount = 6;
                 break;
               case InstallPlan.Remove:
-                this._sectionCount = 8;
+                this._sectionCount = 7;
                 break;
             }
             // Reset here so progress from a previous run does not carry over.

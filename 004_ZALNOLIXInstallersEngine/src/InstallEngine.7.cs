@@ -45,8 +45,8 @@ namespace ZALNOLIX.Installers.Engine
                 case InstallPlan.Update:
                     // Overall progress is set to a fixed offset from the end of the section list,
                     // not to the section where the run stopped. A removal leaves one more section
-                    // outstanding. With _sectionCount of 6, install or update shows 4 complete and
-                    // removal shows 3.
+                    // outstanding. With the counts Go sets, an install shows 5 of 7 complete, an
+                    // update 4 of 6 and a removal 4 of 7.
                     _sectionsComplete = _sectionCount - 2;
                     break;
 
@@ -269,13 +269,12 @@ namespace ZALNOLIX.Installers.Engine
             }
 
             // The final report always shows every reverting action as complete, however many
-            // failed. The pre-increment raises the stored _sectionCount itself, so later reports
-            // see the larger total.
+            // failed.
             await ReportProgressAsync(new ProgressData
             {
                 CurrentSection = REVERTING_SECTION,
                 SectionsComplete = _sectionsComplete,
-                SectionCount = ++_sectionCount,
+                SectionCount = _sectionCount,
                 CurrentAction = "",
                 SectionActionsComplete = reversionActionCount,
                 SectionActionCount = reversionActionCount

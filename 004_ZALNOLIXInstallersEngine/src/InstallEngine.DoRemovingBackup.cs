@@ -90,7 +90,7 @@ namespace ZALNOLIX.Installers.Engine
 			{
 			  CurrentSection = REMOVE_BACKUPS_SECTION,
 			  SectionsComplete = _sectionsComplete,
-			  SectionCount = ++_sectionCount,
+			  SectionCount = _sectionCount,
 				CurrentAction = "",
 				SectionActionsComplete = sectionActionCount,
 				SectionActionCount = sectionActionCount
