@@ -132,8 +132,7 @@ namespace ZALNOLIX.Installers.Engine
             this._state = InstallState.Initializing;
             this._started = true;
             this._config = installConfigForReg;
-            // One section for each stage that reports its end. Any other plan value leaves
-            // _sectionCount as it was from an earlier run.
+            // Any other plan value leaves _sectionCount as it was from an earlier run.
             switch (plan)
             {
               case InstallPlan.Install:
