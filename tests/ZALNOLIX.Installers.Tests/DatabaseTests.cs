@@ -33,7 +33,6 @@ namespace ZALNOLIX.Installers.Tests
             _dir = Path.Combine(Path.GetTempPath(), "DatabaseTests", Guid.NewGuid().ToString());
             _config = new CustomActionsConfig
             {
-                Plan = InstallPlan.Install,
                 TempPath = Path.Combine(_dir, "Temp"),
                 ZALNOLIXPath = Path.Combine(_dir, "ZALNOLIX"),
                 DatabasePath = Path.Combine(_dir, "ZALNOLIX", "Database")
@@ -86,7 +85,6 @@ namespace ZALNOLIX.Installers.Tests
             await InstallDatabasesAsync();
             File.WriteAllText(Path.Combine(_config.TempPath, "ZALNOLIXNextGenDatabases", "Updates", "001.sql"), "CREATE TABLE SCRIPT_RAN (ID INTEGER);");
 
-            _config.Plan = InstallPlan.Update;
             Assert.True(await _actions.RestoreSampleCompanyDbAsync(_session));
             Assert.True(await _actions.UpdateDatabasesAsync(_session));
 
