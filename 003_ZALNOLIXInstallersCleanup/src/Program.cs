@@ -111,7 +111,7 @@ namespace ZALNOLIX.Installers.Cleanup
 			string path = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
 			if (path != null)
 			{
-				File.AppendAllText(Path.Combine(path, CLEANUP_ERROR_LOG), errorText);
+				File.AppendAllText(Path.Combine(path, CLEANUP_ERROR_LOG), errorText + "\r\n");
 			}
 		}
 

@@ -67,7 +67,7 @@ namespace ZALNOLIX.Installers.Tests
             Run(_exe, string.Format(args, ended.Id));
             Thread.Sleep(3500);
 
-            Assert.Equal(message, File.ReadAllText(Path.Combine(_dir, "CleanupErrorLog.txt")));
+            Assert.Equal(message + "\r\n", File.ReadAllText(Path.Combine(_dir, "CleanupErrorLog.txt")));
             Assert.True(File.Exists(a));
             Assert.True(File.Exists(_exe));
         }
