@@ -316,10 +316,9 @@ namespace ZALNOLIX.Installers.Engine
             string sourceDir = Path.GetDirectoryName(sourceFilePath);
             // A path at a drive root has no parent folder, so the relative path is null.
             if (sourceDir == null) return null;
-            // Skips _tempPath plus one separator. The file's folder must lie below _tempPath, or
-            // Substring throws. Example: _tempPath "C:\stage" and file "C:\stage\bin\x\a.dll" give
-            // "bin\x".
-            string relativePath = sourceDir.Substring(_tempPath.Length + 1);
+            // Skips _tempPath plus one separator; a file lying directly in _tempPath gives "".
+            // Example: _tempPath "C:\stage" and file "C:\stage\bin\x\a.dll" give "bin\x".
+            string relativePath = sourceDir.Length > _tempPath.Length ? sourceDir.Substring(_tempPath.Length + 1) : "";
             return relativePath;
         }
 

@@ -25,7 +25,7 @@ namespace ZALNOLIX.Installers.Tests
         {
             _temp = Path.Combine(Path.GetTempPath(), "InstallBuilderTests", Guid.NewGuid().ToString());
             Stage(Path.Combine("App", "a.exe"), Path.Combine("App", "b.dll"), Path.Combine("App", "Thumbs.db"),
-                Path.Combine("App", "sub", "c.txt"), Path.Combine("App", "old.txt"));
+                Path.Combine("App", "sub", "c.txt"), Path.Combine("App", "old.txt"), "top.txt");
         }
 
         public void Dispose()
@@ -63,7 +63,9 @@ namespace ZALNOLIX.Installers.Tests
         [Fact]
         public void InstallAddsEverythingUnderItsRootPaths()
         {
-            var changes = Builder().BuildInstall(BuildOld().Configuration);
+            var old = BuildOld();
+            old.AddFileToRoot("INSTALL_ROOT", Path.Combine(_temp, "top.txt"));
+            var changes = Builder().BuildInstall(old.Configuration);
 
             var files = changes.OfType<FileChange>().ToList();
             Assert.All(changes, change => Assert.Equal(InstallChangeType.Add, change.ChangeType));
@@ -71,6 +73,7 @@ namespace ZALNOLIX.Installers.Tests
             Assert.Equal(Path.Combine("/inst", "sub", "c.txt"), c.TargetPath);
             Assert.Equal(Path.Combine(_temp, "App", "sub", "c.txt"), c.SourcePath);
             Assert.Equal("sub", c.TargetRelativePath);
+            Assert.Equal(Path.Combine(_temp, "top.txt"), files.Single(f => f.TargetPath.EndsWith("top.txt")).SourcePath);
             Assert.Equal(Path.Combine("/db", @"Demo\Data", "a.exe"), files.Single(f => f.RootName == "DB_ROOT").TargetPath);
             var shortcut = changes.OfType<ShortcutChange>().Single();
             Assert.Equal(Path.Combine("/desk", "Main.lnk"), shortcut.ShortcutPath);
