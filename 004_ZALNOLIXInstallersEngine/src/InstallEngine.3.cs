@@ -73,6 +73,7 @@ namespace ZALNOLIX.Installers.Engine
                     attributes &= ~FileAttributes.ReadOnly;
                     File.SetAttributes(targetPath, attributes);
                   }
+                  File.Delete(targetPath);
                 }
                 File.Move(sourcePath, targetPath);
             }));

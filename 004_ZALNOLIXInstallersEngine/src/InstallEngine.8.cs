@@ -217,9 +217,9 @@ namespace ZALNOLIX.Installers.Engine
                 {
                     this._session.Log(string.Format("Deleting directory {0}", (object)dir));
                 }
-                // Directory.Delete here is not recursive, so the files and subfolders must be gone
-                // first. It throws if anything is left in the folder.
-                Directory.Delete(dir);
+                // The files and subfolders are gone by now. Recursive, so a leftover Thumbs.db does
+                // not block the delete.
+                Directory.Delete(dir, true);
                 if (addToChangeLog)
                 {
                     this._session.ChangeLog.Add(new ChangeLogEntry()
