@@ -85,19 +85,21 @@ namespace ZALNOLIX.Installers.Engine
             try
             {
                 // Declining the elevation prompt throws, which is caught below and returns false.
-                var process = Process.Start(startInfo);
-                if (process == null)
+                using (var process = Process.Start(startInfo))
                 {
-                    session.Error("Process was null");
-                    return false;
-                }
-                // Blocks until the program exits, with no timeout.
-                process.WaitForExit();
-                // Any non-zero exit code counts as failure.
-                if (process.ExitCode != 0)
-                {
-                    session.Error(string.Format("Process exited with code {0}", process.ExitCode));
-                    return false;
+                    if (process == null)
+                    {
+                        session.Error("Process was null");
+                        return false;
+                    }
+                    // Blocks until the program exits, with no timeout.
+                    process.WaitForExit();
+                    // Any non-zero exit code counts as failure.
+                    if (process.ExitCode != 0)
+                    {
+                        session.Error(string.Format("Process exited with code {0}", process.ExitCode));
+                        return false;
+                    }
                 }
             }
             catch (Exception ex)

@@ -66,39 +66,43 @@ namespace ZALNOLIX.Installers.Engine
                         continue;
                     }
 
-                    bool hasValues = regKey.GetValueNames().Any();
-                    bool hasSubKeys = regKey.SubKeyCount > 0;
-                    if (!hasValues && !hasSubKeys)
+                    using (regKey)
                     {
-                        RegistryKey parentKey = GetRegKeyParent(regKey);
-                        var parentName = parentKey?.Name;
-                        if (parentName != null)
+                        bool hasValues = regKey.GetValueNames().Any();
+                        bool hasSubKeys = regKey.SubKeyCount > 0;
+                        if (!hasValues && !hasSubKeys)
                         {
-                            // Strips the hive name so the path is relative to the base key, e.g.
-                            // "HKEY_CURRENT_USER\Software\A" becomes "Software\A".
-                            int chopIndex = parentName.IndexOf("\\", StringComparison.Ordinal);
-                            if (chopIndex > -1)
+                            RegistryKey parentKey = GetRegKeyParent(regKey);
+                            var parentName = parentKey?.Name;
+                            parentKey?.Close();
+                            if (parentName != null)
                             {
-                                string parentPath = parentName.Substring(chopIndex + 1);
-
-                                var possibleDeletedParentKey = new InstallRegKey() {BaseKey = key.BaseKey, Key = parentPath};
-                                bool isOwnedParentKey = _config.OwnedRegistryKeys.Any(ownedKey => ownedKey.BaseKey == possibleDeletedParentKey.BaseKey && ownedKey.Key == possibleDeletedParentKey.Key);
-                                bool isInThisRemoveList = sortedRegKeyList.Any(listKey => listKey.BaseKey == possibleDeletedParentKey.BaseKey && listKey.Key == possibleDeletedParentKey.Key);
-                                // Only owned keys are queued, and at most once. Key paths here are
-                                // matched case-sensitively, unlike directories, which are compared
-                                // upper-cased.
-                                if (isOwnedParentKey && !isInThisRemoveList)
+                                // Strips the hive name so the path is relative to the base key, e.g.
+                                // "HKEY_CURRENT_USER\Software\A" becomes "Software\A".
+                                int chopIndex = parentName.IndexOf("\\", StringComparison.Ordinal);
+                                if (chopIndex > -1)
                                 {
-                                    // The parent goes on the end of the list, so it is checked
-                                    // only after every key already queued, which are children or
-                                    // unrelated keys. That keeps the children-first order, and a
-                                    // parent emptied by this deletion can be removed in the same
-                                    // pass.
-                                    sortedRegKeyList.Add(possibleDeletedParentKey);
+                                    string parentPath = parentName.Substring(chopIndex + 1);
+
+                                    var possibleDeletedParentKey = new InstallRegKey() {BaseKey = key.BaseKey, Key = parentPath};
+                                    bool isOwnedParentKey = _config.OwnedRegistryKeys.Any(ownedKey => ownedKey.BaseKey == possibleDeletedParentKey.BaseKey && ownedKey.Key == possibleDeletedParentKey.Key);
+                                    bool isInThisRemoveList = sortedRegKeyList.Any(listKey => listKey.BaseKey == possibleDeletedParentKey.BaseKey && listKey.Key == possibleDeletedParentKey.Key);
+                                    // Only owned keys are queued, and at most once. Key paths here are
+                                    // matched case-sensitively, unlike directories, which are compared
+                                    // upper-cased.
+                                    if (isOwnedParentKey && !isInThisRemoveList)
+                                    {
+                                        // The parent goes on the end of the list, so it is checked
+                                        // only after every key already queued, which are children or
+                                        // unrelated keys. That keeps the children-first order, and a
+                                        // parent emptied by this deletion can be removed in the same
+                                        // pass.
+                                        sortedRegKeyList.Add(possibleDeletedParentKey);
+                                    }
                                 }
                             }
+                            baseKey.DeleteSubKey(key.Key);
                         }
-                        baseKey.DeleteSubKey(key.Key);
                     }
                     sortedRegKeyList.Remove(key);
                 }
@@ -403,47 +407,50 @@ namespace ZALNOLIX.Installers.Engine
                     return false;
                 }
 
-                string origValueData = null;
-                if (change.ChangeType != InstallChangeType.Add)
+                using (newKey)
                 {
-                    // Keeps the old data for the change log. A value that is not a string makes
-                    // this cast throw, and the change then fails through the catch.
-                    origValueData = (string)newKey.GetValue(regPath.Name);
-                }
-
-                if (change.ChangeType == InstallChangeType.Remove)
-                {
-                    // DeleteValue throws when the value is absent, which ends in the catch and
-                    // returns false.
-                    newKey.DeleteValue(regPath.Name);
-
-                    // The key is queued once, so RemoveEmptyRegKeys can delete it later if this
-                    // left it empty and it is owned.
-                    var deadKeyPath = removeRegKeyList.Where(path => path.BaseKey == regPath.BaseKey && path.Key == regPath.Key).FirstOrDefault();
-                    if(deadKeyPath == null)
+                    string origValueData = null;
+                    if (change.ChangeType != InstallChangeType.Add)
                     {
-                        removeRegKeyList.Add(new InstallRegKey() { BaseKey = regPath.BaseKey, Key = regPath.Key });
+                        // Keeps the old data for the change log. A value that is not a string makes
+                        // this cast throw, and the change then fails through the catch.
+                        origValueData = (string)newKey.GetValue(regPath.Name);
                     }
-                }
-                else
-                {
-                    SetRegValue(newKey, regPath.Name, change.RegistryEntry.Data);
-                }
-                change.State = InstallChangeState.Changed;
 
-                // RegValueData is the value before the change and stays null for Add. The kind is
-                // always recorded as String.
-                _session.ChangeLog.Add(new ChangeLogEntry()
-                {
-                    Type = InstallChangeTypeToLogEntryType(change.ChangeType),
-                    SubKey = regPath.Key,
-                    BaseKey = baseKey,
-                    RegValueName = regPath.Name, 
-                    RegValueData = origValueData,
-                    RegValueKind = RegistryValueKind.String
-                });
+                    if (change.ChangeType == InstallChangeType.Remove)
+                    {
+                        // DeleteValue throws when the value is absent, which ends in the catch and
+                        // returns false.
+                        newKey.DeleteValue(regPath.Name);
 
-                return true;
+                        // The key is queued once, so RemoveEmptyRegKeys can delete it later if this
+                        // left it empty and it is owned.
+                        var deadKeyPath = removeRegKeyList.Where(path => path.BaseKey == regPath.BaseKey && path.Key == regPath.Key).FirstOrDefault();
+                        if(deadKeyPath == null)
+                        {
+                            removeRegKeyList.Add(new InstallRegKey() { BaseKey = regPath.BaseKey, Key = regPath.Key });
+                        }
+                    }
+                    else
+                    {
+                        SetRegValue(newKey, regPath.Name, change.RegistryEntry.Data);
+                    }
+                    change.State = InstallChangeState.Changed;
+
+                    // RegValueData is the value before the change and stays null for Add. The kind is
+                    // always recorded as String.
+                    _session.ChangeLog.Add(new ChangeLogEntry()
+                    {
+                        Type = InstallChangeTypeToLogEntryType(change.ChangeType),
+                        SubKey = regPath.Key,
+                        BaseKey = baseKey,
+                        RegValueName = regPath.Name, 
+                        RegValueData = origValueData,
+                        RegValueKind = RegistryValueKind.String
+                    });
+
+                    return true;
+                }
             }
             catch (Exception ex)
             {
@@ -503,6 +510,7 @@ namespace ZALNOLIX.Installers.Engine
                 }
                 keyPath += part;
 
+                retKey?.Close();
                 retKey = baseKey.OpenSubKey(keyPath, true);
                 // Existing levels are reused and never taken into ownership, so cleanup will not
                 // delete keys that were there before.

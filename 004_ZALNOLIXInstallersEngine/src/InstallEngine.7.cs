@@ -170,11 +170,12 @@ namespace ZALNOLIX.Installers.Engine
                                 // The key is opened writable because DeleteValue needs write
                                 // access. A missing key returns null and is skipped. A missing
                                 // value makes DeleteValue throw, which the outer catch logs.
-                                var regKey = entry.BaseKey.OpenSubKey(entry.SubKey, true);
-
-                                if (regKey != null)
+                                using (var regKey = entry.BaseKey.OpenSubKey(entry.SubKey, true))
                                 {
-                                    regKey.DeleteValue(entry.RegValueName);
+                                    if (regKey != null)
+                                    {
+                                        regKey.DeleteValue(entry.RegValueName);
+                                    }
                                 }
                                 break;
                             }
@@ -194,7 +195,7 @@ namespace ZALNOLIX.Installers.Engine
                                 });
                                 // CreateSubKey opens the key when it already exists instead of
                                 // failing.
-                                entry.BaseKey.CreateSubKey(entry.SubKey);
+                                entry.BaseKey.CreateSubKey(entry.SubKey)?.Close();
                                 break;
                             }
 
@@ -214,11 +215,12 @@ namespace ZALNOLIX.Installers.Engine
                                 });
                                 // The recorded RegValueData is written back for both modified and
                                 // removed values. If the key is gone, nothing is restored.
-                                var regKey = entry.BaseKey.OpenSubKey(entry.SubKey, true);
-
-                                if (regKey != null)
+                                using (var regKey = entry.BaseKey.OpenSubKey(entry.SubKey, true))
                                 {
-                                    SetRegValue(regKey, entry.RegValueName, entry.RegValueData);
+                                    if (regKey != null)
+                                    {
+                                        SetRegValue(regKey, entry.RegValueName, entry.RegValueData);
+                                    }
                                 }
                                 break;
                             }

@@ -106,6 +106,7 @@ namespace ZALNOLIX.Installers.Engine
           case InstallPlan.Update:
 
             //if we're updating, we should already have the key!
+            registrySubKey?.Close();
             registrySubKey = hklm.OpenSubKey(uninstallKeyName, true);
 
             //in case key missing, create without overwriting it
@@ -181,6 +182,10 @@ namespace ZALNOLIX.Installers.Engine
         // propagating.
         _session.Error(ex);
         return InstallState.Reverting;
+      }
+      finally
+      {
+        registrySubKey?.Close();
       }
 
       // Cancellation is checked again before the package cache is touched, because the cache steps

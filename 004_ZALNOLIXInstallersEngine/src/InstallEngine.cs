@@ -206,6 +206,7 @@ namespace ZALNOLIX.Installers.Engine
                 });
             }
             var subKeys = subKey.GetSubKeyNames();
+            subKey.Close();
             foreach (var sKey in subKeys)
             {
                 DeleteRegSubKeyTree(baseKey, key + "\\" + sKey, writeToLog);
@@ -415,6 +416,7 @@ namespace ZALNOLIX.Installers.Engine
             }
 
             var installConfigStr = (string)appKey.GetValue(INSTALLCONFIG_REGVALUENAME, "");
+            appKey.Close();
             if (string.IsNullOrEmpty(installConfigStr))
             {
                 throw new Exception("Cannot find current install configuration");
