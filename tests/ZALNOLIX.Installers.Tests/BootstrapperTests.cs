@@ -17,7 +17,7 @@ namespace ZALNOLIX.Installers.Tests
         public void ExtractsTheWizardsBuildOutputItEmbeds()
         {
             var configuration = Path.GetFileName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            var wizardDir = Path.Combine(TestPaths.Root, "001_ZALNOLIXInstallers", "src", "App", "bin", configuration);
+            var wizardDir = Path.Combine(TestPaths.Root, "src", "ZALNOLIX.Installers.App", "bin", configuration);
             var needed = Directory.GetFiles(wizardDir).Where(file => Path.GetExtension(file) != ".pdb").Select(Path.GetFileName).OrderBy(name => name);
             var tempPath = Path.Combine(Path.GetTempPath(), "BootstrapperTests", Guid.NewGuid().ToString());
             try
