@@ -46,19 +46,18 @@ namespace ZALNOLIX.Installers.Engine
             this._session.Log("Start CheckDiskSpace");
             SystemSpaceReq req = new SystemSpaceReq();
             this._session.Log("Start checking disk space for ChangeList");
-            Func<ApplyAction, bool> predicate1 = (ApplyAction ca) => ca.Plans.Contains(plan) && ca.SpaceRequiredFunc != null;
             // Only FileChange entries are sized here. Shortcut changes add nothing to the totals.
-            foreach (FileChange change in Enumerable.OfType<FileChange>(changeList))
+            foreach (FileChange change in changeList.OfType<FileChange>())
             {
-                long length1 = 0;
+                long targetLength = 0;
                 if (File.Exists(change.TargetPath))
                 {
-                    length1 = new FileInfo(change.TargetPath).Length;
+                    targetLength = new FileInfo(change.TargetPath).Length;
                 }
-                long length2 = 0;
+                long sourceLength = 0;
                 if (File.Exists(change.SourcePath))
                 {
-                    length2 = new FileInfo(change.SourcePath).Length;
+                    sourceLength = new FileInfo(change.SourcePath).Length;
                 }
                 if (change.ChangeType == InstallChangeType.Add || change.ChangeType == InstallChangeType.Modify)
                 {
@@ -67,19 +66,17 @@ namespace ZALNOLIX.Installers.Engine
                     // A missing file counts as 0. For example, a 1000 KB source over a 300 KB
                     // target adds 700 KB. A smaller replacement gives a negative amount, which
                     // frees space.
-                    req.IncDrive(directoryRoot, (length2 - length1));
+                    req.IncDrive(directoryRoot, (sourceLength - targetLength));
                 }
                 if (change.ChangeType == InstallChangeType.Modify || change.ChangeType == InstallChangeType.Remove)
                 {
                     // Modify and Remove back up the current target, so its whole size is charged
                     // to the backup drive.
-                    req.IncDrive(this.BackupDrive, length1);
+                    req.IncDrive(this.BackupDrive, targetLength);
                 }
             }
             this._session.Log("End checking disk space for ChangeList");
-            var nextEnumerable1 = this._beforeApplyActions
-                .Where(predicate1);
-            foreach (ApplyAction item in nextEnumerable1)
+            foreach (ApplyAction item in this._beforeApplyActions.Where(ca => ca.Plans.Contains(plan) && ca.SpaceRequiredFunc != null))
             {
                 this._session.Log($"Start checking disk space for {item.Name}");
                 // Each action may add its own needs to req before the drive totals are checked.
@@ -90,10 +87,7 @@ namespace ZALNOLIX.Installers.Engine
                 }
                 this._session.Log($"End checking disk space for {item.Name}");
             }
-            Func<ApplyAction, bool> predicate2 = (ApplyAction ca) => ca.Plans.Contains(plan) && ca.SpaceRequiredFunc != null;
-            var nextEnumerable2 = this._afterApplyActions
-                .Where(predicate2);
-            foreach (ApplyAction applyaction in nextEnumerable2)
+            foreach (ApplyAction applyaction in this._afterApplyActions.Where(ca => ca.Plans.Contains(plan) && ca.SpaceRequiredFunc != null))
             {
                 this._session.Log($"Start checking disk space for {applyaction.Name}");
                 if (!await applyaction.SpaceRequiredFunc(this._session, req))
@@ -105,9 +99,7 @@ namespace ZALNOLIX.Installers.Engine
             // Dependencies count toward the total only for the Install plan.
             if (plan == InstallPlan.Install)
             {
-                var nextEnumerable3 = this._dependencies
-                    .Where(dep => dep.SpaceRequiredFunc != null);
-                foreach (IInstallEngineAction dependency in nextEnumerable3)
+                foreach (IInstallEngineAction dependency in this._dependencies.Where(dep => dep.SpaceRequiredFunc != null))
                 {
                     this._session.Log($"Start checking disk space for {dependency.Name}");
                     if (!await dependency.SpaceRequiredFunc(this._session, req))
@@ -121,10 +113,10 @@ namespace ZALNOLIX.Installers.Engine
             string cachePath = this.GetCachePath();
             long cacheSize = EngineUtil.GetDirectorySize(cachePath);
             long installerSize = EngineUtil.GetFileSize(this._bootstrapperPath);
-            string directoryRoot1 = Directory.GetDirectoryRoot(cachePath);
+            string cacheRoot = Directory.GetDirectoryRoot(cachePath);
             // The cache is charged the installer size less what the cache folder already holds.
             // For example, a 50 MB installer with 20 MB already cached needs 30 MB more.
-            req.IncDrive(directoryRoot1, (installerSize - cacheSize));
+            req.IncDrive(cacheRoot, (installerSize - cacheSize));
             this._session.Log("End checking cached installer disk space");
             this._session.Log("Start calculating available disk space");
             foreach (string drive in req.GetDrives())
@@ -136,10 +128,10 @@ namespace ZALNOLIX.Installers.Engine
                 if (driveInfo.AvailableFreeSpace - driveReq <= 0)
                 {
                     // This converts bytes to MB, so 5242880 bytes shows as "5.0 MB".
-                    double num = (double)driveReq / 1048576.0;
-                    string str = $"Insufficient disk space: Installation requires {num:0.0} MB of space on drive {drive}.";
-                    MessageBox.Show(str, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
-                    this._session.Error(str);
+                    double driveReqMb = driveReq / 1048576.0;
+                    string message = $"Insufficient disk space: Installation requires {driveReqMb:0.0} MB of space on drive {drive}.";
+                    MessageBox.Show(message, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    this._session.Error(message);
                     return false;
                 }
             }
@@ -187,35 +179,32 @@ namespace ZALNOLIX.Installers.Engine
             DirectoryInfo directoryInfo = new DirectoryInfo(dir);
             // Files named THUMBS.DB in any case are left out, so they are neither backed up nor
             // deleted here.
-            var collection1 = Enumerable.Where(directoryInfo.GetFiles("*.*"),
-                (FileInfo file) => file.Name.ToUpperInvariant() != "THUMBS.DB"
-            );
-            foreach (FileInfo filePair in collection1)
+            var files = directoryInfo.GetFiles("*.*").Where(file => file.Name.ToUpperInvariant() != "THUMBS.DB");
+            foreach (FileInfo file in files)
             {
-                string sourcePath = filePair.FullName;
+                string sourcePath = file.FullName;
                 if (addToChangeLog)
                 {
-                    string destinationPath = Path.Combine(uniqBackupDir, filePair.Name);
+                    string destinationPath = Path.Combine(uniqBackupDir, file.Name);
                     // The copy happens before the delete, so the backup exists before the original
                     // is removed.
                     await FileCopyAsync(sourcePath, destinationPath, writeToLog);
                 }
                 await DeleteFileAsync(sourcePath, writeToLog, uniqBackupDir);
             }
-            var collection2 = directoryInfo.GetDirectories();
-            foreach (DirectoryInfo dirPair in collection2)
+            foreach (DirectoryInfo subDirectory in directoryInfo.GetDirectories())
             {
-                string newDispBack = addToChangeLog ? Path.Combine(uniqBackupDir, dirPair.Name) : "";
+                string subDirectoryBackupDir = addToChangeLog ? Path.Combine(uniqBackupDir, subDirectory.Name) : "";
                 // The backup tree mirrors the source tree. The subfolder must exist before the
                 // recursive call copies files into it.
-                if (addToChangeLog) Directory.CreateDirectory(newDispBack);
-                await DeleteDirectoryAsync(dirPair.FullName, writeToLog, newDispBack);
+                if (addToChangeLog) Directory.CreateDirectory(subDirectoryBackupDir);
+                await DeleteDirectoryAsync(subDirectory.FullName, writeToLog, subDirectoryBackupDir);
             }
             await Task.Factory.StartNew(() =>
             {
                 if (writeToLog)
                 {
-                    this._session.Log(string.Format("Deleting directory {0}", (object)dir));
+                    this._session.Log(string.Format("Deleting directory {0}", dir));
                 }
                 // The files and subfolders are gone by now. Recursive, so a leftover Thumbs.db does
                 // not block the delete.
@@ -252,17 +241,16 @@ namespace ZALNOLIX.Installers.Engine
                         {
                             Type = (change.ChangeType == InstallChangeType.Add) ? ChangeLogEntryType.CreateFile : ChangeLogEntryType.ModifiyFile,
                             Path = change.TargetPath,
-                            BackupPath = (change.ChangeType == 0) ? "" : change.BackupPath
+                            BackupPath = (change.ChangeType == InstallChangeType.Add) ? "" : change.BackupPath
                         });
                         break;
                     case InstallChangeType.Remove:
                         await this.DeleteFileAsync(change.TargetPath, true, false);
-                        string directoryName2 = Path.GetDirectoryName(change.TargetPath);
                         // Parent folders are stored in upper case, so each folder appears only
                         // once whatever its case.
-                        if (directoryName2 != null && !removeDirList.Contains(directoryName2.ToUpperInvariant()))
+                        if (directoryName != null && !removeDirList.Contains(directoryName.ToUpperInvariant()))
                         {
-                            removeDirList.Add(directoryName2.ToUpperInvariant());
+                            removeDirList.Add(directoryName.ToUpperInvariant());
                         }
                         this._session.ChangeLog.Add(new ChangeLogEntry()
                         {

@@ -24,7 +24,7 @@ namespace ZALNOLIX.Installers.Engine
             await Task.Factory.StartNew((() =>
             {
               if (writeToLog)
-                this._session.Log(string.Format("Copying file {0} to {1}", (object) sourcePath, (object) targetPath));
+                this._session.Log(string.Format("Copying file {0} to {1}", sourcePath, targetPath));
 
               
               // File.Create cannot overwrite a read-only file, so that flag is cleared first and
@@ -45,7 +45,7 @@ namespace ZALNOLIX.Installers.Engine
               {
                 // File.Create truncates an existing target, so the copy replaces it entirely.
                 using (FileStream destination = File.Create(targetPath))
-                  fileStream.CopyTo((Stream) destination);
+                  fileStream.CopyTo(destination);
               }
             }));
         }
@@ -62,7 +62,7 @@ namespace ZALNOLIX.Installers.Engine
             await Task.Factory.StartNew((() => 
             {
                 if (writeToLog)
-                    this._session.Log(string.Format("Moving file {0} to {1}", (object) sourcePath, (object) targetPath));
+                    this._session.Log(string.Format("Moving file {0} to {1}", sourcePath, targetPath));
 
                 
                 if (File.Exists(targetPath))
@@ -155,7 +155,7 @@ namespace ZALNOLIX.Installers.Engine
                     // Subscribers hear the state about to run. The loop exits on Finished, so
                     // Finished itself is never reported here.
                     if (this.OnEngineStateChange != null)
-                    this.OnEngineStateChange((object) this, new EngineStateChangeEventArgs(this._state));
+                    this.OnEngineStateChange(this, new EngineStateChangeEventArgs(this._state));
                     switch (this._state)
                     {
                       case InstallState.Initializing:
@@ -213,17 +213,15 @@ namespace ZALNOLIX.Installers.Engine
             List<InstallChange> changeList)
         {
             // Any plan other than Install or Update is logged as an uninstallation.
-            this._session.Log(string.Format("Start {0}", plan == InstallPlan.Install ? (object) "Installation" : (plan == InstallPlan.Update ? (object) "Update" : (object) "Uninstallation")));
+            this._session.Log(string.Format("Start {0}", plan == InstallPlan.Install ? "Installation" : (plan == InstallPlan.Update ? "Update" : "Uninstallation")));
             // Too little disk space ends the run at once. Session.Plan and _changeList are then
             // never set, and Go() goes straight to finalizing.
             if (!await this.CheckDiskSpaceAsync(plan, changeList))
               return InstallState.Finished;
-            string currentState = "Start DoInitializingAsync";
-            this._session.Log(currentState);
+            this._session.Log("Start DoInitializingAsync");
             this._session.Plan = plan;
             this._changeList = changeList;
-            currentState = "End DoInitializingAsync";
-            this._session.Log(currentState);
+            this._session.Log("End DoInitializingAsync");
             return InstallState.ExecutingBeforeApplyActions;
         }
     }
