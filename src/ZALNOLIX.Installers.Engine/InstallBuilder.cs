@@ -48,7 +48,7 @@ namespace ZALNOLIX.Installers.Engine
             // FileInfo is used only for the file name.
             var file = new FileInfo(sourcePath);
             string relativePath = GetRelativeSourcePath(sourcePath);
-            var obj = new Models.InstallFile
+            var installFile = new Models.InstallFile
             {
                 FileType = Models.InstallFileType.Standard,
                 Name = file.Name,
@@ -57,7 +57,7 @@ namespace ZALNOLIX.Installers.Engine
                     FindOrCreateSourceId(relativePath)
             };
             // Nothing checks for duplicates. Adding the same file twice lists it twice.
-            relativeDir.Files.Add(obj);
+            relativeDir.Files.Add(installFile);
         }
 
         /// <summary>
@@ -176,7 +176,7 @@ namespace ZALNOLIX.Installers.Engine
             else
                 shortcutDir = FindSubDir(root, shortcutInfo.RelativePath) ?? CreateSubDir(root, shortcutInfo.RelativePath);
 
-            var obj = new Models.InstallFile
+            var shortcutFile = new Models.InstallFile
             {
                 FileType = Models.InstallFileType.Shortcut,
                 Name = shortcutInfo.Name + ".lnk",
@@ -194,7 +194,7 @@ namespace ZALNOLIX.Installers.Engine
                 Overwrite = overwriteOnUpdate,
                 SourceId = -1
             };
-            shortcutDir.Files.Add(obj);
+            shortcutDir.Files.Add(shortcutFile);
         }
             
         #region Private Fields
@@ -259,13 +259,13 @@ namespace ZALNOLIX.Installers.Engine
             {
                 throw new Exception("Root name already exists");
             }
-            var obj = new Models.InstallRoot
+            var root = new Models.InstallRoot
             {
                 Name = upperRootName,
                 Directory = { Name = "" }
             };
-            _config.Roots.Add(obj);
-            return obj;
+            _config.Roots.Add(root);
+            return root;
         }
 
 
@@ -405,11 +405,10 @@ namespace ZALNOLIX.Installers.Engine
             // File order is important!
             var installFiles = files
                 .Where(file => file.Name.ToUpperInvariant() != "THUMBS.DB")
-                .Select(file => new {file, relativeSourcePath = GetRelativeSourcePath(file.FullName)})
-                .Select(a => new Models.InstallFile
+                .Select(file => new Models.InstallFile
                 {
-                    FileType = Models.InstallFileType.Standard, Name = a.file.Name, Overwrite = overwriteOnUpdate,
-                    SourceId = FindOrCreateSourceId(a.relativeSourcePath)
+                    FileType = Models.InstallFileType.Standard, Name = file.Name, Overwrite = overwriteOnUpdate,
+                    SourceId = FindOrCreateSourceId(GetRelativeSourcePath(file.FullName))
                 });
 
             foreach (Models.InstallFile installFile in installFiles)

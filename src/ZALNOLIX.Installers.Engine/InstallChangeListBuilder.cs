@@ -125,8 +125,8 @@ namespace ZALNOLIX.Installers.Engine {
                 // gives Remove, and in both gives Modify carrying the new entry, even when nothing
                 // differs.
                 foreach (var path in mergedRegPaths) {
-                    var oldReg = oldConfig.RegistryEntries.Select(regEntry => new {regEntry, oldPath = regEntry.RegPath}).Where(a => a.oldPath.BaseKey == path.BaseKey && a.oldPath.Key == path.Key && a.oldPath.Name == path.Name).Select(a => a.regEntry).FirstOrDefault();
-                    var newReg = newConfig.RegistryEntries.Select(regEntry => new {regEntry, newPath = regEntry.RegPath}).Where(a => a.newPath.BaseKey == path.BaseKey && a.newPath.Key == path.Key && a.newPath.Name == path.Name).Select(a => a.regEntry).FirstOrDefault();
+                    var oldReg = oldConfig.RegistryEntries.FirstOrDefault(regEntry => regEntry.RegPath.BaseKey == path.BaseKey && regEntry.RegPath.Key == path.Key && regEntry.RegPath.Name == path.Name);
+                    var newReg = newConfig.RegistryEntries.FirstOrDefault(regEntry => regEntry.RegPath.BaseKey == path.BaseKey && regEntry.RegPath.Key == path.Key && regEntry.RegPath.Name == path.Name);
                     if (oldReg == null) {
                         var change = new RegistryChange {ChangeType = InstallChangeType.Add, RegistryEntry = newReg};
                         _changes.Add(change);
@@ -417,7 +417,7 @@ namespace ZALNOLIX.Installers.Engine {
             // Root names are matched with ordinal, case-sensitive string ==. A root with no
             // selected path gives null, and the Path.Combine calls that use it then throw
             // ArgumentNullException.
-            var rootPath = _rootPaths.Where(rp => rp.Name == rootName).FirstOrDefault(rp => rp.Name == rootName);
+            var rootPath = _rootPaths.FirstOrDefault(rp => rp.Name == rootName);
             return rootPath == null ? null : rootPath.Path;
         }
 
