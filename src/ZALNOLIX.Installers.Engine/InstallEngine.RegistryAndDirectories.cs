@@ -307,19 +307,19 @@ namespace ZALNOLIX.Installers.Engine
             {
                 //  C# does not allow collection modification during enumeration, so run the loop until a dir is found
                 //  commit to outer loop if dir deleted
-                foreach (InstallRegKey dir in targetList)
+                foreach (InstallRegKey key in targetList)
                 {
-                    //  find if dir is a child of another folder in the list
+                    //  find if key is a child of another key in the list
                     //  if so, there is another key underneath it, so it isn't a candidate
                     bool childFound = false;
                     foreach (InstallRegKey possibleChild in targetList)
                     {
-                        if (ReferenceEquals(possibleChild, dir))
+                        if (ReferenceEquals(possibleChild, key))
                         {
                             continue;
                         }
 
-                        if (!IsChildRegKey(dir, possibleChild))
+                        if (!IsChildRegKey(key, possibleChild))
                         {
                             continue;
                         }
@@ -333,8 +333,8 @@ namespace ZALNOLIX.Installers.Engine
                         continue;
                     }
 
-                    sortedRegKeyList.Add(dir);
-                    targetList.Remove(dir);
+                    sortedRegKeyList.Add(key);
+                    targetList.Remove(key);
                     break;
                 }
             }
@@ -563,9 +563,9 @@ namespace ZALNOLIX.Installers.Engine
                 throw new Exception($"File path does not start with drive letter: {driveLetter}");
             }
 
-            List<string> removeRootOrNonDirs = parts.Where((val, idx) => idx != 0).ToList();
+            List<string> dirNames = parts.Where((val, idx) => idx != 0).ToList();
             string buildPath = driveLetter + "\\";
-            foreach (string part in removeRootOrNonDirs)
+            foreach (string part in dirNames)
             {
                 buildPath = Path.Combine(buildPath, part);
                 // Folders that already exist are skipped and never owned.
@@ -602,9 +602,9 @@ namespace ZALNOLIX.Installers.Engine
             return keyRootPath;
         }
 
-        private void ReportProgress(ProgressData obj)
+        private void ReportProgress(ProgressData progress)
         {
-            _progress.Report(obj);
+            _progress.Report(progress);
         }
     }
 }

@@ -243,9 +243,9 @@ namespace ZALNOLIX.Installers.Engine
                                     SectionActionCount = reversionActionCount
                                 });
 
-                                var action = await entry.CustomRevertFunction(_session);
+                                var success = await entry.CustomRevertFunction(_session);
 
-                                if (!action)
+                                if (!success)
                                 {
                                     _session.Error(string.Format("Error occured during the reversion of custom action {0}",
                                         entry.OriginatingCustomAction));
@@ -313,7 +313,7 @@ namespace ZALNOLIX.Installers.Engine
                 if (await _dependencies[i].WillUninstall(InstallPlan.Remove)) dependenciesToUninstallCount++;
             }
 
-            int uninstallativeActionsCompleted = 0;
+            int uninstallActionsCompleted = 0;
 
             foreach (var dependency in dependencesToUninstall)
             {
@@ -329,7 +329,7 @@ namespace ZALNOLIX.Installers.Engine
                     SectionsComplete = _sectionsComplete,
                     SectionCount = _sectionCount,
                     CurrentAction = string.Format("Uninstalling {0}", dependency.Name),
-                    SectionActionsComplete = uninstallativeActionsCompleted++,
+                    SectionActionsComplete = uninstallActionsCompleted++,
                     SectionActionCount = dependenciesToUninstallCount
                 });
 
