@@ -78,9 +78,9 @@ namespace ZALNOLIX.Installers.App.ViewModels
                 Description = "Select the ZALNOLIX installation path",
                 SelectedPath = ZALNOLIXPath
             };
-            var path = dialog.ShowDialog();
+            var result = dialog.ShowDialog();
 
-            if (path == System.Windows.Forms.DialogResult.OK)
+            if (result == System.Windows.Forms.DialogResult.OK)
             {
                 this.ZALNOLIXPath=dialog.SelectedPath;
             }
@@ -94,9 +94,9 @@ namespace ZALNOLIX.Installers.App.ViewModels
                 Description = "Select the Firebird installation path",
                 SelectedPath = FirebirdPath
             };
-            var path = dialog.ShowDialog();
+            var result = dialog.ShowDialog();
 
-            if (path == System.Windows.Forms.DialogResult.OK)
+            if (result == System.Windows.Forms.DialogResult.OK)
             {
                 this.FirebirdPath=dialog.SelectedPath;
             }
@@ -485,8 +485,8 @@ namespace ZALNOLIX.Installers.App.ViewModels
 
             // The new version is read from the main executable in the payload extracted under
             // TempPath.
-            var currStandardJson = Path.Combine(TempPath, "ZALNOLIXNextGen", "ejsme.exe");
-            var info = InstallUtil.GetInstallInfo(currStandardJson);
+            var newExePath = Path.Combine(TempPath, "ZALNOLIXNextGen", "ejsme.exe");
+            var info = InstallUtil.GetInstallInfo(newExePath);
 
             _currentVersion = info.InstalledVerShort;
             RaisePropertyChanged(() => CurrentVersion);
@@ -892,15 +892,15 @@ namespace ZALNOLIX.Installers.App.ViewModels
                 return true;
             }
 
-            var includePath = InstallUtil.GetInstallPath();
+            var installPath = InstallUtil.GetInstallPath();
 
-            if (string.IsNullOrEmpty(includePath))
+            if (string.IsNullOrEmpty(installPath))
             {
                 ShowErrorAndShutdown("Unable to find the ZALNOLIX Manufacturing registry key");
                 return false;
             }
 
-            ZALNOLIXPath = includePath;
+            ZALNOLIXPath = installPath;
             return true;
         }
 
