@@ -43,11 +43,11 @@ namespace ZALNOLIX.Installers.Bootstrapper
             {
                 // Arguments containing a space are quoted whole, so C:\My Temp\a.exe is passed as
                 // "/bootstrapper=C:\My Temp\a.exe".
-                string arg2 = s.Contains(" ") ? $"\"{s}\"" : s;
-                arg = (string.IsNullOrEmpty(arg) ? arg2 : arg + " " + arg2);
+                string quotedArg = s.Contains(" ") ? $"\"{s}\"" : s;
+                arg = (string.IsNullOrEmpty(arg) ? quotedArg : arg + " " + quotedArg);
             }
 
-            var process = Process.Start(Path.Combine(installerTempPath, INSTALLER_FILENAME),arg);
+            Process.Start(Path.Combine(installerTempPath, INSTALLER_FILENAME),arg);
 
             return 0;
         }

@@ -23,9 +23,7 @@ namespace ZALNOLIX.Installers.Bootstrapper
             // give "ZALNOLIX.Installers.Bootstrapper.Package.Newtonsoft.Json.dll".
             var resourceName = resourceNamespace + "." + resourceFile;
 
-            var executingAssembly = typeof(ResourceUtil);
-
-            using (var stream = executingAssembly.Assembly.GetManifestResourceStream(resourceName))
+            using (var stream = typeof(ResourceUtil).Assembly.GetManifestResourceStream(resourceName))
             {
                 if (stream == null) throw new Exception("Error: Unable to find resource: " + resourceName);
 
@@ -56,8 +54,7 @@ namespace ZALNOLIX.Installers.Bootstrapper
 
             var resourceName = resourceNamespace + "." + resourceFile;
 
-            var executingAssembly = typeof(ResourceUtil);
-            using (var stream = executingAssembly.Assembly.GetManifestResourceStream(resourceName))
+            using (var stream = typeof(ResourceUtil).Assembly.GetManifestResourceStream(resourceName))
             {
                 if (stream == null) throw new Exception("Error: Unable to find resource: " + resourceName);
 

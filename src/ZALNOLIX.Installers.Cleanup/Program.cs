@@ -134,7 +134,7 @@ namespace ZALNOLIX.Installers.Cleanup
 				CreateNoWindow = true,
 				FileName = "cmd.exe"
 			};
-			Process processRun = Process.Start(processInfo);
+			Process.Start(processInfo);
 		}
 	}
 }
